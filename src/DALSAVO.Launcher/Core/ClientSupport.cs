@@ -59,7 +59,7 @@ namespace RalriFen.Launcher {
             if (!File.Exists(loader) || !File.Exists(redirect) || Hash(loader) != LoaderHash || Hash(redirect) != RedirectHash) throw new InvalidDataException("The existing network support files are incomplete or have changed. Restore the working client-vps folder before launching.");
             return new ClientSupport { Loader = loader, Redirect = redirect };
         }
-        private static string Hash(string path) {
+        internal static string Hash(string path) {
             using (var sha256 = SHA256.Create())
             using (var stream = File.OpenRead(path)) return BitConverter.ToString(sha256.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         }

@@ -25,7 +25,7 @@ namespace RalriFen.Launcher {
 			}
 		}
 
-		public static Button Button(string text, System.EventHandler action, bool primary) {
+		public static Button Button(string text, System.EventHandler action, bool primary = false) {
 			Button button = new Button {
 				Text = text,
 				AutoSize = true,

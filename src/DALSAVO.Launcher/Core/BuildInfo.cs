@@ -1,0 +1,5 @@
+namespace RalriFen.Launcher {
+    public static class BuildInfo {
+        public const string Version = "1.0.0";
+    }
+}
