@@ -28,7 +28,7 @@ namespace RalriFen.Launcher {
             using (var rsa = RSA.Create()) {
                 rsa.FromXmlString(PublicKey);
                 var signed = release.version + "\n" + release.url + "\n" + release.bytes.ToString(CultureInfo.InvariantCulture) + "\n" + release.sha256;
-                if (!Version.TryParse(release.version, out version) || !rsa.VerifyData(Encoding.UTF8.GetBytes(signed), signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
+                if (!Version.TryParse(release.version, out version) || signature.Length != rsa.KeySize / 8 || !rsa.VerifyData(Encoding.UTF8.GetBytes(signed), signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1))
                     throw new InvalidDataException("The launcher update failed its signature check.");
             }
         }
