@@ -57,7 +57,7 @@ namespace RalriFen.Launcher {
 				SelectionMode = DataGridViewSelectionMode.FullRowSelect
 			};
 			grid.ColumnHeadersDefaultCellStyle = new DataGridViewCellStyle { BackColor = Theme.Raised, ForeColor = Theme.Muted, SelectionBackColor = Theme.Raised, SelectionForeColor = Theme.Muted, Font = new Font("Segoe UI", 9F, FontStyle.Bold) };
-			grid.DefaultCellStyle = new DataGridViewCellStyle { BackColor = Theme.Surface, ForeColor = Theme.Text, SelectionBackColor = Color.FromArgb(92, 80, 40), SelectionForeColor = Theme.Text };
+			grid.DefaultCellStyle = new DataGridViewCellStyle { BackColor = Theme.Surface, ForeColor = Theme.Text, SelectionBackColor = Color.FromArgb(92, 80, 40), SelectionForeColor = Theme.Text, Font = new Font("Segoe UI", 9F) };
 			grid.RowTemplate.Height = 30;
 			foreach (var column in columns)
 				grid.Columns.Add(new DataGridViewTextBoxColumn { Name = column, HeaderText = column.ToUpperInvariant(), SortMode = DataGridViewColumnSortMode.NotSortable });
