@@ -408,7 +408,7 @@ sealed class MainForm : Form
         if (play != null)
         {
             play.Enabled = true;
-            play.Text = modReady ? "PLAY SELECTED SERVER" : "INSTALL MOD & PLAY";
+            play.Text = modReady ? "PLAY SELECTED SERVER" : "INSTALL MOD && PLAY";
         }
     }
 
