@@ -72,7 +72,7 @@ namespace RalriFen.Launcher {
                 using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8)) return serializer.Deserialize<T>(reader.ReadToEnd());
             }
             catch (WebException ex) {
-                if (ex.Response == null) throw;
+                if (ex.Response == null) throw new InvalidDataException("The DALSAVO service could not be reached. Check your connection, then try again.", ex);
                 string error = null;
                 using (var reader = new StreamReader(ex.Response.GetResponseStream(), Encoding.UTF8)) {
                     try { error = serializer.Deserialize<Dictionary<string, string>>(reader.ReadToEnd())["error"]; } catch { }
