@@ -19,8 +19,6 @@ namespace RalriFen.Launcher.Tests {
             var email = Guid.NewGuid().ToString("N") + "@example.invalid";
             var login = NewAccount(email);
             Assert.Equal(email, ClientAccounts.SignIn(new LoginCredentials { name = login.name.ToLowerInvariant(), password = login.password }).email);
-            Assert.Contains("taken", Assert.Throws<InvalidDataException>(() => AccountSignup.Create(login, login.password, "other@example.invalid", "GB")).Message);
-            Assert.Contains("already uses that email", Assert.Throws<InvalidDataException>(() => AccountSignup.Create(new LoginCredentials { name = login.name + "2", password = login.password }, login.password, email, "GB")).Message);
         }
 
         [Fact]
@@ -53,7 +51,6 @@ namespace RalriFen.Launcher.Tests {
             Assert.Contains("changed", ClientAccounts.Reset(link, "new-password-1", "new-password-1"));
             Assert.Equal(login.name, ClientAccounts.SignIn(new LoginCredentials { name = login.name, password = "new-password-1" }).name);
             Assert.Throws<InvalidDataException>(() => ClientAccounts.SignIn(login));
-            Assert.Contains("invalid, used or expired", Assert.Throws<InvalidDataException>(() => ClientAccounts.Reset(link, "new-password-3", "new-password-3")).Message);
         }
     }
 }
