@@ -9,11 +9,16 @@ root="$(cd "$(dirname "$0")/.." && pwd)"
 dotnet build "$root/DALSAVO.slnx" -v q -nologo > /dev/null
 state="${DALSAVO_STATE:-$root/.service-state}"
 port="${DALSAVO_PORT:-8765}"
-release=()
+bin="$root/src/bin/Debug/net48"
+# Without a release of its own, the stand-in publishes this build at the version BuildInfo.cs holds.
+release=("$(sed -n 's/.*Version = "\(.*\)".*/\1/p' "$root/src/DALSAVO.Launcher/Core/BuildInfo.cs")" "$bin/DALSAVO.exe")
 if [ -n "${DALSAVO_RELEASE_VERSION:-}" ]; then release=("$DALSAVO_RELEASE_VERSION" "$DALSAVO_RELEASE_EXE"); fi
 mono "$root/stubs/Service/bin/Debug/net48/DalsavoService.exe" "$port" "$state" "${release[@]}" &
 service=$!
 trap 'kill $service 2>/dev/null' EXIT
 sleep 1
-bin="$root/src/bin/Debug/net48"
-DALSAVO_SERVICE="http://127.0.0.1:$port/" LD_LIBRARY_PATH="$bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" mono "$bin/DALSAVO.exe" "$@"
+status=0
+DALSAVO_SERVICE="http://127.0.0.1:$port/" LD_LIBRARY_PATH="$bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" mono "$bin/DALSAVO.exe" "$@" || status=$?
+# An update's --apply-update copy and the launcher it restarts name this build's DALSAVO.exe too (so does the stand-in).
+while [ -n "$(pgrep -f "$bin/DALSAVO.exe" | grep -vx "$service")" ]; do sleep 1; done
+exit $status
