@@ -538,7 +538,7 @@ sealed class MainForm : Form
             var release = await Task.Run(LauncherUpdates.Check);
             if (IsDisposed || closing) return;
             availableUpdate = LauncherUpdates.IsNewer(release) ? release : null;
-            updateButton.Text = availableUpdate == null ? "Check updates" : "Update to " + Version.Parse(release.version).ToString(3);
+            updateButton.Text = availableUpdate == null ? "Check updates" : "Update to " + Version.Parse(release.version).ToString(Math.Min(3, release.version.Split('.').Length));
             if (manual && availableUpdate == null) MessageBox.Show(this, "You have the current DALSAVO client (" + Version.Parse(BuildInfo.Version).ToString(3) + ").", "Launcher updates");
             if (availableUpdate != null)
             {
@@ -583,7 +583,7 @@ sealed class MainForm : Form
         finally
         {
             if (updateCancel != null) { updateCancel.Dispose(); updateCancel = null; }
-            if (!IsDisposed) { updateButton.Text = availableUpdate == null ? "Check updates" : "Update to " + Version.Parse(availableUpdate.version).ToString(3); UpdateSelected(); }
+            if (!IsDisposed) { updateButton.Text = availableUpdate == null ? "Check updates" : "Update to " + Version.Parse(availableUpdate.version).ToString(Math.Min(3, availableUpdate.version.Split('.').Length)); UpdateSelected(); }
         }
     }
 

@@ -16,13 +16,17 @@ namespace RalriFen.Launcher.Tests {
 
         static StandIn Start() {
             File.WriteAllBytes(Release, new byte[] { 77, 90, 1, 2, 3, 4, 5 });
+            var service = new StandIn(Port(), Path.Combine(Root, "state"), "9.9.9", Release);
+            Environment.SetEnvironmentVariable("DALSAVO_SERVICE", service.Address);
+            return service;
+        }
+
+        public static int Port() {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            var service = new StandIn(port, Path.Combine(Root, "state"), "9.9.9", Release);
-            Environment.SetEnvironmentVariable("DALSAVO_SERVICE", service.Address);
-            return service;
+            return port;
         }
 
         public static string Folder() {

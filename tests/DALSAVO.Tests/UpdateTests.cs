@@ -1,6 +1,10 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using DalsavoService;
 using Xunit;
 
 namespace RalriFen.Launcher.Tests {
@@ -26,6 +30,21 @@ namespace RalriFen.Launcher.Tests {
             Assert.True(LauncherUpdates.IsNewer(new LauncherRelease { version = "1.0.1" }));
             Assert.False(LauncherUpdates.IsNewer(new LauncherRelease { version = BuildInfo.Version }));
             Assert.False(LauncherUpdates.IsNewer(new LauncherRelease { version = "0.9.12" }));
+        }
+
+        [Fact]
+        public void MainWindowOffersAReleaseWithATwoPartVersion() {
+            var service = Environment.GetEnvironmentVariable("DALSAVO_SERVICE");
+            using (var stand = new StandIn(Stand.Port(), Path.Combine(Stand.Folder(), "state"), "1.1", Stand.Release))
+            using (var form = (Form)Activator.CreateInstance(typeof(LauncherUpdates).Assembly.GetType("RalriFen.Launcher.MainForm"), false, null)) {
+                Environment.SetEnvironmentVariable("DALSAVO_SERVICE", stand.Address);
+                try {
+                    var check = (Task)form.GetType().GetMethod("CheckUpdates", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false });
+                    while (!check.IsCompleted) Application.DoEvents();
+                }
+                finally { Environment.SetEnvironmentVariable("DALSAVO_SERVICE", service); }
+                Assert.Equal("Update to 1.1", ((Button)form.GetType().GetField("updateButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text);
+            }
         }
 
         [Fact]
