@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -64,20 +63,20 @@ sealed class MainForm : Form
         var header = new Panel { Dock = DockStyle.Fill, Margin = new Padding(0) };
         var title = Theme.Label("DALSAVO", 27, Theme.Gold); title.Font = new Font("Segoe UI", 27F, FontStyle.Bold); title.Location = new Point(88, -3);
         var subtitle = Theme.Label("Your battlefield. Your profile. Your community.", 10, Theme.Muted); subtitle.Location = new Point(91, 48);
-        var previewLabel = Theme.Label("DALSAVO CLIENT  " + Version.Parse(BuildInfo.Version).ToString(3), 9, Theme.Muted);
-        previewLabel.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-        previewLabel.AutoSize = false;
-        previewLabel.Size = new Size(240, 30);
-        previewLabel.TextAlign = ContentAlignment.MiddleRight;
-        previewLabel.Cursor = Cursors.Hand;
-        previewLabel.Click += (_, _) =>
+        var versionLabel = Theme.Label("DALSAVO CLIENT  " + Version.Parse(BuildInfo.Version).ToString(3), 9, Theme.Muted);
+        versionLabel.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+        versionLabel.AutoSize = false;
+        versionLabel.Size = new Size(240, 30);
+        versionLabel.TextAlign = ContentAlignment.MiddleRight;
+        versionLabel.Cursor = Cursors.Hand;
+        versionLabel.Click += (_, _) =>
         {
             if (preview) return;
             using var stream = typeof(Program).Assembly.GetManifestResourceStream("DALSAVO.ThirdPartyNotices")!;
-            using var reader = new System.IO.StreamReader(stream);
+            using var reader = new StreamReader(stream);
             MessageBox.Show(this, "DALSAVO Client " + Version.Parse(BuildInfo.Version).ToString(3) + "\nUses your installed Battlefield 2. No hosts-file edits.\n\nNetwork component notice:\n\n" + reader.ReadToEnd(), "About DALSAVO", MessageBoxButtons.OK, MessageBoxIcon.Information);
         };
-        header.Resize += (_, _) => previewLabel.Location = new Point(header.Width - 240, 4);
+        header.Resize += (_, _) => versionLabel.Location = new Point(header.Width - 240, 4);
         var logo = Theme.Logo(78); logo.Location = new Point(0, -4); header.Controls.Add(logo);
         updateButton.Size = new Size(200, 32);
         updateButton.Click += async (_, _) =>
@@ -88,7 +87,7 @@ sealed class MainForm : Form
         };
         header.Resize += (_, _) => updateButton.Location = new Point(header.Width - 200, 38);
         header.Controls.Add(updateButton);
-        header.Controls.Add(title); header.Controls.Add(subtitle); header.Controls.Add(previewLabel); root.Controls.Add(header, 0, 0);
+        header.Controls.Add(title); header.Controls.Add(subtitle); header.Controls.Add(versionLabel); root.Controls.Add(header, 0, 0);
         var controls = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1, Margin = new Padding(0), Padding = new Padding(0, 0, 0, 12) };
         controls.RowStyles.Add(new(SizeType.Percent, 100));
         controls.ColumnStyles.Add(new(SizeType.Absolute, 170));
@@ -274,15 +273,15 @@ sealed class MainForm : Form
         feedStatus.Text = "Refreshing the trusted HTTPS server list...";
         try
         {
-            var manifest = await Task.Run(Network.Download);
+            var list = await Task.Run(Network.Download);
             if (closing) return;
-            servers = manifest.servers;
+            servers = list.servers;
             RefreshLocations();
             RefreshGames();
             lastUpdated = DateTime.Now;
             Populate();
-            feedStatus.ForeColor = manifest.heartbeat_available ? Theme.Green : Theme.Gold;
-            feedStatus.Text = manifest.heartbeat_available
+            feedStatus.ForeColor = list.heartbeat_available ? Theme.Green : Theme.Gold;
+            feedStatus.Text = list.heartbeat_available
                 ? $"Updated {lastUpdated:HH:mm:ss} · {servers.Count} servers listed · {servers.Count(server => server.online)} online · Server-reported player counts"
                 : "Server catalog loaded; live availability is temporarily unconfirmed. Refreshing automatically.";
             if (pendingJoinId != null)
@@ -565,8 +564,8 @@ sealed class MainForm : Form
             var report = new Progress<ModProgress>(p => feedStatus.Text = p.Message + " " + p.Percent + "%");
             var release = availableUpdate;
             var token = updateCancel.Token;
-            string extracted = await Task.Run(() => LauncherUpdates.Download(release, token, report));
-            var info = LauncherUpdates.PrepareReplacement(extracted, release, Application.ExecutablePath);
+            string downloaded = await Task.Run(() => LauncherUpdates.Download(release, token, report));
+            var info = LauncherUpdates.PrepareReplacement(downloaded, release, Application.ExecutablePath);
             Process.Start(info);
             updateCancel.Dispose();
             updateCancel = null;

@@ -26,7 +26,7 @@ namespace RalriFen.Launcher
             heading = Theme.Label("Choose a player", 14f, Theme.Gold);
             status = Theme.Label("", 9f, Theme.Muted); mine = account; preview = previewMode;
             ClientViews.Style(this, "Player stats", new Size(1120, 690));
-            var p = ClientViews.Layout(this, "Service records", "Live DALSAVO statistics, leaderboard and player search. Double-click a player to open their record.");
+            var panel = ClientViews.Layout(this, "Service records", "Live DALSAVO statistics, leaderboard and player search. Double-click a player to open their record.");
             var body = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 3, ColumnCount = 1 };
             body.RowStyles.Add(new RowStyle(SizeType.Absolute, 48)); body.RowStyles.Add(new RowStyle(SizeType.Percent, 100)); body.RowStyles.Add(new RowStyle(SizeType.Absolute, 34));
             toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
@@ -48,11 +48,11 @@ namespace RalriFen.Launcher
             sections.Dock = DockStyle.Fill; sections.Multiline = true; right.Controls.Add(sections, 0, 1); split.Panel2.Controls.Add(right);
             body.Controls.Add(split, 0, 1);
             status.AutoSize = false; status.Dock = DockStyle.Fill; status.Padding = new Padding(0, 12, 0, 0); body.Controls.Add(status, 0, 2);
-            p.Controls.Add(body, 0, 1);
+            panel.Controls.Add(body, 0, 1);
             var actions = ClientViews.Actions();
             actions.Controls.Add(Theme.Button("Open selected player", async (x, e) => await OpenSelected(), false));
             var close = Theme.Button("Close", (x, e) => Close(), false); actions.Controls.Add(close); CancelButton = close;
-            p.Controls.Add(actions, 0, 2);
+            panel.Controls.Add(actions, 0, 2);
             Shown += async (x, e) => { if (preview) ShowPreview(); else { await LoadPlayers(""); if (!IsDisposed && !string.IsNullOrEmpty(mine)) await LoadPlayers(null, mine); } };
         }
         private async Task OpenSelected()

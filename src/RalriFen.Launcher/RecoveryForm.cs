@@ -17,9 +17,9 @@ namespace RalriFen.Launcher
             ClientViews.Style(this, "Password recovery", new System.Drawing.Size(720, 590));
             var panel = ClientViews.Layout(this, "Get back into your account", "Request an email, then use its reset link here. Links expire after 30 minutes.");
             tabs.Dock = DockStyle.Fill;
-            var recipient = Page("Request email"); var reset = Page("Set password");
-            Add(recipient, "Registered email address", email);
-            Add(recipient, "Use the address saved on your DALSAVO account.\n\nIf DALSAVO created your account through a player import, contact support@accounts.example to claim it. Do not send a password.", null);
+            var request = Page("Request email"); var reset = Page("Set password");
+            Add(request, "Registered email address", email);
+            Add(request, "Use the address saved on your DALSAVO account.\n\nIf DALSAVO created your account through a player import, contact support@accounts.example to claim it. Do not send a password.", null);
             Add(reset, "Reset link or code from your email", link); Add(reset, "New password (10–32 visible characters, no spaces)", password); Add(reset, "Repeat new password", confirm);
             Add(reset, "Changing your password signs out previous game sessions. Sign in again afterwards.", null);
             var body = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 2, ColumnCount = 1 }; body.RowStyles.Add(new RowStyle(SizeType.Percent, 100F)); body.RowStyles.Add(new RowStyle(SizeType.Absolute, 70F));
