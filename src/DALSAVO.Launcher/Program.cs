@@ -27,7 +27,7 @@ namespace RalriFen.Launcher {
             }
             if (arguments.Length == 2) {
                 if (arguments[0] == "--preview" || arguments[0] == "--preview-signup" || arguments[0] == "--preview-mods" || arguments[0] == "--preview-account" || arguments[0] == "--preview-stats" || arguments[0] == "--preview-guide" || arguments[0] == "--preview-recovery") {
-                    Form form = arguments[0] == "--preview-signup" ? (Form)new SignupForm() : arguments[0] == "--preview-mods" ? (Form)new ModLibraryForm("", true, null) : arguments[0] == "--preview-account" ? (Form)new AccountForm(null, true) : arguments[0] == "--preview-stats" ? (Form)new StatsForm("SamplePlayer", true) : arguments[0] == "--preview-guide" ? (Form)new HowToPlayForm(null, null) : arguments[0] == "--preview-recovery" ? (Form)new RecoveryForm() : new MainForm(true, null);
+                    Form form = arguments[0] == "--preview-signup" ? new SignupForm() : arguments[0] == "--preview-mods" ? new ModLibraryForm("", true, null) : arguments[0] == "--preview-account" ? new AccountForm(null, true) : arguments[0] == "--preview-stats" ? new StatsForm("SamplePlayer", true) : arguments[0] == "--preview-guide" ? new HowToPlayForm(null, null) : arguments[0] == "--preview-recovery" ? new RecoveryForm() : new MainForm(true, null);
                     using (form) { form.StartPosition = FormStartPosition.Manual; form.Location = new Point(-3000, -3000); form.Show(); Application.DoEvents(); using (var image = new Bitmap(form.Width, form.Height)) { form.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size)); image.Save(Path.GetFullPath(arguments[1]), System.Drawing.Imaging.ImageFormat.Png); } }
                     return;
                 }

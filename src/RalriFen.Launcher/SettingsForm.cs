@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
@@ -37,11 +38,11 @@ namespace RalriFen.Launcher
             var modLabel = Theme.Label("Start BF2 button uses", 9F, Theme.Muted);
             modLabel.Location = new Point(26, 184); Controls.Add(modLabel);
             mod.DropDownStyle = ComboBoxStyle.DropDownList; mod.DisplayMember = "Value";
-            var available = ModLibrary.Scan(settings.game_path).Where(delegate(InstalledMod r) { return r.Installed; }).GroupBy(delegate(InstalledMod r) { return r.Folder; }, StringComparer.OrdinalIgnoreCase).Select(delegate(System.Linq.IGrouping<string, InstalledMod> g) { return g.First(); }).ToList();
-            if (available.Count == 0) mod.Items.Add(new System.Collections.Generic.KeyValuePair<string, string>("bf2", "Battlefield 2"));
-            foreach (InstalledMod r in available) mod.Items.Add(new System.Collections.Generic.KeyValuePair<string, string>(r.Folder, r.Name));
+            var available = ModLibrary.Scan(settings.game_path).Where(r => r.Installed).GroupBy(r => r.Folder, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
+            if (available.Count == 0) mod.Items.Add(new KeyValuePair<string, string>("bf2", "Battlefield 2"));
+            foreach (InstalledMod r in available) mod.Items.Add(new KeyValuePair<string, string>(r.Folder, r.Name));
             mod.SelectedIndex = 0;
-            for (int i = 0; i < mod.Items.Count; i++) if (string.Equals(((System.Collections.Generic.KeyValuePair<string, string>)mod.Items[i]).Key, settings.start_mod, StringComparison.OrdinalIgnoreCase)) mod.SelectedIndex = i;
+            for (int i = 0; i < mod.Items.Count; i++) if (string.Equals(((KeyValuePair<string, string>)mod.Items[i]).Key, settings.start_mod, StringComparison.OrdinalIgnoreCase)) mod.SelectedIndex = i;
             mod.Location = new Point(200, 180); mod.Size = new Size(245, 29);
             mod.BackColor = Theme.Raised; mod.ForeColor = Theme.Text; mod.FlatStyle = FlatStyle.Flat; Theme.Combo(mod); Controls.Add(mod);
             var service = Theme.Label("Joining selects the required mod. Use Account to manage automatic sign-in.", 9F, Theme.Muted);
@@ -73,7 +74,7 @@ namespace RalriFen.Launcher
                 MessageBox.Show(this, "Choose an existing BF2.exe first.", "Find Battlefield 2", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            Settings = new LauncherSettings { game_path = normalized, fullscreen = fullscreen.Checked, start_mod = ((System.Collections.Generic.KeyValuePair<string, string>)mod.SelectedItem).Key };
+            Settings = new LauncherSettings { game_path = normalized, fullscreen = fullscreen.Checked, start_mod = ((KeyValuePair<string, string>)mod.SelectedItem).Key };
             DialogResult = DialogResult.OK;
         }
     }
